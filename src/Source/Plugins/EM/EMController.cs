@@ -2,8 +2,6 @@ namespace Plugins.EM
 {
     using System;
 
-    using global::Common.ExtensionsMethods;
-
     public class EMController : IEMController
     {
         public void OpenPort(int port)

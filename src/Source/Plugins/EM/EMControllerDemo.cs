@@ -2,8 +2,6 @@ namespace Plugins.EM
 {
     using System.IO;
 
-    using global::Common.ExtensionsMethods;
-
     public class EMControllerDemo : IEMController
     {
         private MemoryStream stream;

@@ -6,7 +6,6 @@ namespace Plugins.EM
     using System.Threading;
 
     using global::Common;
-    using global::Common.ExtensionsMethods;
 
     using BLM;
     using Plugins.Common;

@@ -2,8 +2,6 @@ namespace Plugins.EM
 {
     using System;
 
-    using global::Common.ExtensionsMethods;
-
     public class NibbleArray
     {
         private byte[] bytes;
@@ -19,7 +17,7 @@ namespace Plugins.EM
 
         public void Write(ulong value, int length)
         {
-            if (!(this.Position < this.bytes.Length))
+            if (!(this.cursor < this.bytes.Length))
             {
                 throw new Exception("Cannot write beyond buffer initial size");
             }

@@ -80,9 +80,9 @@ namespace Plugins.EM
                     var currentByte = (byte)((value & mask) >> i * 4);
                     if (currentByte == 0)
                     {
-                        break;
+                        continue;
                     }
-                    length++;
+                    length = i + 1;
                 }
 
                 return length;

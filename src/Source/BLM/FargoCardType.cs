@@ -1,0 +1,9 @@
+namespace BLM
+{
+    public enum FargoCardType
+    {
+        Prox,
+        iCLASS,
+        MIFARE
+    }
+}

@@ -1,0 +1,7 @@
+namespace Plugins.Common
+{
+    public interface IPrintReport
+    {
+        void Message(string message);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Plugins.EM
+{
+    public enum EMFieldDataType
+    {
+        DEC,
+        HEX
+    }
+}
