@@ -77,8 +77,8 @@ namespace Plugins.EM
                 for (int i = 0; i < 8; i++)
                 {
                     var mask = 0xFu << i * 4;
-                    var currentByte = (byte)((value & mask) >> i * 4);
-                    if (currentByte == 0)
+                    var currentNibble = (byte)((value & mask) >> i * 4);
+                    if (currentNibble == 0)
                     {
                         continue;
                     }

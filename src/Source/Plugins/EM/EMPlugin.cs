@@ -33,10 +33,10 @@ namespace Plugins.EM
 
         public static string GetSettingsFilePath(string projectFilePath)
         {
-            var safProject = Path.GetDirectoryName(projectFilePath);
-            var projectNameFilePath = Path.GetFileNameWithoutExtension(projectFilePath);
-            var emPlugSettingsFileName = projectNameFilePath + ".emplug.xml";
-            var result = Path.Combine(safProject, emPlugSettingsFileName);
+            var projectDirectory = Path.GetDirectoryName(projectFilePath);
+            var projectName = Path.GetFileNameWithoutExtension(projectFilePath);
+            var emPlugSettingsFileName = projectName + ".emplug.xml";
+            var result = Path.Combine(projectDirectory, emPlugSettingsFileName);
             return result;
         }
 
@@ -151,7 +151,7 @@ namespace Plugins.EM
                 this.Message("    Port opened");
 
                 this.Message("Wait for card to become ready");
-                this.WairForCardReady(controller);
+                this.WaitForCardReady(controller);
                 this.Message("    Card is ready");
 
                 this.Message("Writing data to card: " + this.BytesToString(bytes));
@@ -222,7 +222,7 @@ namespace Plugins.EM
             }
         }
 
-        private void WairForCardReady(IEMController controller)
+        private void WaitForCardReady(IEMController controller)
         {
             var started = DateTime.Now;
             while (true)
@@ -244,11 +244,11 @@ namespace Plugins.EM
             }
         }
 
-        private bool Verify(byte[] arr1, byte[] arr2)
+        private bool Verify(byte[] expected, byte[] actual)
         {
-            for (int i = 0; i < arr1.Length; i++)
+            for (int i = 0; i < expected.Length; i++)
             {
-                if (arr1[i] != arr2[i])
+                if (expected[i] != actual[i])
                 {
                     return false;
                 }

@@ -26,24 +26,24 @@ namespace Plugins.EM
 
             for (int i = 0; i < length; i++)
             {
-                byte eightBits;
+                byte nibbleValue;
                 if (i > 16)
                 {
-                    eightBits = 0;
+                    nibbleValue = 0;
                 }
                 else
                 {
                     var mask = 0xFUL << (i * 4);
-                    eightBits = (byte)((value & mask) >> i * nibble);
+                    nibbleValue = (byte)((value & mask) >> i * nibble);
                 }
 
                 if (this.cursorSub == 0)
                 {
-                    this.bytes[this.cursor] = eightBits;
+                    this.bytes[this.cursor] = nibbleValue;
                 }
                 else
                 {
-                    this.bytes[this.cursor] = (byte)(this.bytes[this.cursor] | (eightBits << nibble));
+                    this.bytes[this.cursor] = (byte)(this.bytes[this.cursor] | (nibbleValue << nibble));
                 }
 
                 if (++this.cursorSub == 2)
