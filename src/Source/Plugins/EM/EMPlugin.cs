@@ -36,8 +36,7 @@ namespace Plugins.EM
             var projectDirectory = Path.GetDirectoryName(projectFilePath);
             var projectName = Path.GetFileNameWithoutExtension(projectFilePath);
             var emPlugSettingsFileName = projectName + ".emplug.xml";
-            var result = Path.Combine(projectDirectory, emPlugSettingsFileName);
-            return result;
+            return Path.Combine(projectDirectory, emPlugSettingsFileName);
         }
 
         public static void SaveSettings(string projectFilePath, EMPlugSettings settings)
@@ -59,8 +58,7 @@ namespace Plugins.EM
 
             using (var reader = File.OpenText(settingsFile))
             {
-                var res = (EMPlugSettings)EMPlugSettings.Serializer.Deserialize(reader);
-                return res;
+                return (EMPlugSettings)EMPlugSettings.Serializer.Deserialize(reader);
             }
         }
 
@@ -295,7 +293,7 @@ namespace Plugins.EM
                 result.Write(this.settings.Prefix.Value, BUFFER_SIZE_NIBBLES - this.settings.FieldLength);
             }
 
-            var arr = (byte[])result.GetBytes().Clone();
+            var arr = result.GetBytes();
             Array.Reverse(arr);
             return arr;
         }
@@ -303,8 +301,7 @@ namespace Plugins.EM
         private bool IsCardReady(IEMController controller)
         {
             var bytes = new byte[50];
-            var res = controller.TryRead(bytes);
-            return res;
+            return controller.TryRead(bytes);
         }
 
         public ILog Logger
@@ -327,15 +324,10 @@ namespace Plugins.EM
                     break;
                 }
 
-                var waited = DateTime.Now;
-                var waitingSecs = waited - started;
-                if (waitingSecs >= TimeSpan.FromSeconds(this.settings.WaitForPrinterReadySecs))
+                if (DateTime.Now - started >= TimeSpan.FromSeconds(this.settings.WaitForPrinterReadySecs))
                 {
-                    var timeoutException
-                        = new TimeoutException(
-                                               "Timeout while waiting for printer to become ready");
                     this.Message("Timeout while waiting for printer to become ready");
-                    throw timeoutException;
+                    throw new TimeoutException("Timeout while waiting for printer to become ready");
                 }
 
                 this.Message("Waiting for printer to become ready");
