@@ -158,7 +158,7 @@ namespace Plugins.EM
 
                 this.Message("Verify written data");
                 this.Message("    Expected is: " + this.BytesToString(bytes));
-                var actual = new byte[10 / 2 + 10 % 2];
+                var actual = new byte[BUFFER_SIZE_NIBBLES / 2 + BUFFER_SIZE_NIBBLES % 2];
                 controller.Read(actual);
                 this.Message("    Actual is: " + this.BytesToString(actual));
 
@@ -263,7 +263,7 @@ namespace Plugins.EM
             {
                 if (this.settings.FieldDataType == EMFieldDataType.DEC)
                 {
-                    key = Convert.ToUInt64((string)keyFromDB, BUFFER_SIZE_NIBBLES);
+                    key = Convert.ToUInt64((string)keyFromDB, 10);
                 }
                 else if (this.settings.FieldDataType == EMFieldDataType.HEX)
                 {

@@ -33,7 +33,7 @@ namespace Plugins.EM
                 }
                 else
                 {
-                    var mask = 0xFUL << (i * 4);
+                    var mask = 0xFUL << (i * nibble);
                     nibbleValue = (byte)((value & mask) >> i * nibble);
                 }
 
